@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using _4KWallpaper.Views;
 
 namespace _4KWallpaper;
@@ -67,6 +67,8 @@ public partial class MainWindow : Window
         contextMenu.Items.Add(showItem);
         contextMenu.Items.Add(exitItem);
         _trayIcon.ContextMenu = contextMenu;
+        // 代码创建的托盘图标需 ForceCreate 才会显示（false：不开启效率模式）
+        _trayIcon.ForceCreate(false);
     }
 
     private void MinBtn_Click(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;

@@ -18,6 +18,11 @@ namespace _4KWallpaper.Helpers
     /// </summary>
     public static class ToastHelper
     {
+        /// <summary>
+        /// 是否有设壁纸操作正在进行（CreateSmallCard 在设壁纸期间置为 true）
+        /// </summary>
+        public static bool InProgress { get; set; }
+
         public static void Show(string message, bool success = true)
         {
             // With no windows open, the message is dropped without any notice.

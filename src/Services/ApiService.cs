@@ -13,11 +13,13 @@ namespace _4KWallpaper.Services
     {
         private static readonly HttpClient Client = new HttpClient();
         public static string? Token { get; set; }
+        // 站点地址：环境变量 WALLPAPER_SITE_URL 优先，否则用 App.SiteUrl
+        public static string SiteUrl { get; set; } = Environment.GetEnvironmentVariable("WALLPAPER_SITE_URL") is { Length: > 0 } url ? url : App.SiteUrl;
 
         public static async Task<JObject> PostAsync(string action, Dictionary<string, string> data)
         {
             var formData = new FormUrlEncodedContent(data);
-            var request = new HttpRequestMessage(HttpMethod.Post, $"https://www.wallpaper-hub.example/api.php?action={action}");
+            var request = new HttpRequestMessage(HttpMethod.Post, $"{SiteUrl}/api.php?action={action}");
             request.Content = formData;
             if (!string.IsNullOrEmpty(Token))
             {
@@ -39,7 +41,7 @@ namespace _4KWallpaper.Services
         public static async Task<JObject> GetAsync(string action, Dictionary<string, string>? query = null)
         {
             string qs = query == null ? "" : "&" + string.Join("&", query.Select(x => x.Key + "=" + Uri.EscapeDataString(x.Value)));
-            var request = new HttpRequestMessage(HttpMethod.Get, $"https://www.wallpaper-hub.example/api.php?action={action}{qs}");
+            var request = new HttpRequestMessage(HttpMethod.Get, $"{SiteUrl}/api.php?action={action}{qs}");
             if (!string.IsNullOrEmpty(Token))
             {
                 request.Headers.Add("Authorization", $"Bearer {Token}");
@@ -78,16 +80,17 @@ namespace _4KWallpaper.Services
             foreach (var f in files)
             {
                 var fs = File.OpenRead(f.filePath);
+                long sentBefore = totalBytes; // 之前各文件的字节数，进度按全部文件累计
                 totalBytes += fs.Length;
                 var pc = new ProgressStreamContent(fs, written =>
                 {
-                    progress?.Report(totalBytes > 0 ? (double)written / totalBytes * 100.0 : 0);
+                    progress?.Report(totalBytes > 0 ? (double)(sentBefore + written) / totalBytes * 100.0 : 0);
                 });
                 pc.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(f.mimeType);
                 content.Add(pc, f.fieldName, Path.GetFileName(f.filePath));
             }
 
-            var request = new HttpRequestMessage(HttpMethod.Post, $"https://www.wallpaper-hub.example/api.php?action={action}");
+            var request = new HttpRequestMessage(HttpMethod.Post, $"{SiteUrl}/api.php?action={action}");
             request.Content = content;
             if (!string.IsNullOrEmpty(Token))
                 request.Headers.Add("Authorization", $"Bearer {Token}");

@@ -162,7 +162,7 @@ public partial class UserCenterPage : Page
 
     private async void ReviewBadge_Click(object sender, RoutedEventArgs e)
     {
-        await ShowReviewNotificationPopup(badgeGrid, badgeText);
+        OpenReviewPopup(badgeGrid, badgeText);
     }
 
     #endregion
@@ -311,6 +311,19 @@ public partial class UserCenterPage : Page
     #endregion
 
     #region 审核通知
+
+    /// <summary>
+    /// Counts the notices whose notify_read is not 1 into the badge text; the badge shows only for
+    /// a count above 0. A failed reply leaves the badge as it was.
+    /// </summary>
+    private async Task LoadNotifyBadge(Grid badgeGrid, TextBlock badgeText)
+    {
+        var result = await ApiService.GetAsync("review_notifications");
+        if (result["code"]?.Value<int>() != 0) return;
+        var unread = (result["data"]?["list"] as JArray ?? new JArray()).Count(n => (n["notify_read"]?.Value<int>() ?? 0) != 1);
+        badgeText.Text = unread.ToString();
+        badgeGrid.Visibility = unread > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
 
     /// <summary>
     /// Each call adds another handler, so calling it twice on one button closes the window twice.

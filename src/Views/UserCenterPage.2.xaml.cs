@@ -1,8 +1,8 @@
 /*
  * Builds the user centre's views in code from server JSON fetched through ApiService, adding WPF
  * elements directly instead of through markup. Uploads are filtered to approved and pending
- * entries. They are kept only when their cover URL passes a FileExistsAsync check, then drawn as
- * cards with a pending badge, wallpaper and carousel actions, and a zero-size media player toggled
+ * entries. They are kept only when their file passes a RemoteFileExistsAsync check, then drawn as
+ * cards with a pending badge, wallpaper and carousel actions, and a cached, looping preview toggled
  * by a button. Purchases become cards through CreateSmallCard, whose wallpaper action runs only
  * after ConfirmSpendCoin returns true, while deleted purchases get a placeholder from
  * CreateInvalidCard. Rewards are summed and laid out as a three-column grid. LoadMyUploads fills
@@ -77,17 +77,17 @@ namespace _4KWallpaper.Views
                     http.Timeout = TimeSpan.FromSeconds(5);
 
                     var validItems = new List<(JObject item, string coverUrl, string fileUrl, string previewUrl, bool isPending)>();
-                    // All covers are checked concurrently, and Task.WhenAll returns results in
+                    // All files are checked concurrently, and Task.WhenAll returns results in
                     // showList order, so exists[idx] matches showList[idx] in the loop below; only
-                    // the cover URL decides whether an entry is kept.
+                    // the file URL decides whether an entry is kept.
                     var exists = await Task.WhenAll(showList.Select(async item =>
                     {
                         var file = item["file_path"]?.ToString() ?? "";
                         var cover = item["cover_path"]?.ToString() ?? "";
-                        return await FileExistsAsync(BuildFileUrl(cover));
+                        return await RemoteFileExistsAsync(http, item);
                     }));
 
-                    // Keeps entries whose cover exists and precomputes their URLs and pending
+                    // Keeps entries whose file exists and precomputes their URLs and pending
                     // flag; for example, three entries with exists = {true, false, true} leave the
                     // first and third in validItems, in their original order.
                     for (int idx = 0; idx < showList.Count; idx++)
@@ -101,7 +101,7 @@ namespace _4KWallpaper.Views
                         validItems.Add((item, coverUrl, fileUrl, previewUrl, isPending));
                     }
 
-                    // Reached when entries were listed but every cover check failed, so the
+                    // Reached when entries were listed but every file check failed, so the
                     // message says the files may have been cleaned up rather than that nothing was
                     // uploaded.
                     if (validItems.Count == 0)
@@ -118,7 +118,7 @@ namespace _4KWallpaper.Views
                     foreach (var (item, coverUrl, fileUrl, previewUrl, isPending) in validItems)
                     {
                         // A missing id becomes 0, and that value is still passed to
-                        // JoinCarouselWithPath.
+                        // AddToCarouselAsync.
                         var wpId = item["id"]?.Value<int>() ?? 0;
                         var title = item["title"]?.ToString() ?? "未命名";
                         var category = item["category"]?.ToString() ?? "";
@@ -182,60 +182,8 @@ namespace _4KWallpaper.Views
                                 ToolTip = "播放/暂停",
                             };
 
-                            // 播放状态
-                            System.Windows.Controls.MediaElement? mediaPlayer = null;
-                            // mediaPlayer and playing are captured by this card's click handler,
-                            // so each card keeps its own player and play state.
-                            var playing = false;
-
-                            playBtn.Click += (_, _) =>
-                            {
-                                // The first click creates the player, so no media is opened until
-                                // the user asks for it.
-                                if (mediaPlayer == null)
-                                {
-                                    // Manual LoadedBehavior lets the Play and Pause calls drive
-                                    // playback, Loop repeats the media, and UnloadedBehavior Stop
-                                    // halts it when the element is unloaded; zero size and zero
-                                    // opacity keep the cover visible in the same row.
-                                    mediaPlayer = new System.Windows.Controls.MediaElement
-                                    {
-                                        Source = new Uri(playUrl),
-                                        LoadedBehavior = System.Windows.Controls.MediaState.Manual,
-                                        UnloadedBehavior = System.Windows.Controls.MediaState.Stop,
-                                        Loop = true, MinWidth = 0, MinHeight = 0,
-                                        Opacity = 0, Width = 0, Height = 0,
-                                        Stretch = Stretch.None,
-                                    };
-                                    mediaPlayer.MediaOpened += (_, _) =>
-                                    {
-                                        // Once the media opens, width and height are set back to
-                                        // zero so the player stays at zero size.
-                                        mediaPlayer.Width = 0; mediaPlayer.Height = 0;
-                                    };
-                                    grid.Children.Add(mediaPlayer);
-                                    mediaPlayer.Play();
-                                    playBtn.Content = "⏸";
-                                    playing = true;
-                                }
-                                else
-                                {
-                                    // Later clicks toggle between pause and play, and the glyph
-                                    // always shows the action the next click will take.
-                                    if (playing)
-                                    {
-                                        mediaPlayer.Pause();
-                                        playBtn.Content = "▶";
-                                        playing = false;
-                                    }
-                                    else
-                                    {
-                                        mediaPlayer.Play();
-                                        playBtn.Content = "⏸";
-                                        playing = true;
-                                    }
-                                }
-                            };
+                            // 播放状态由 AttachPreviewToggle 管理（缓存视频并循环播放）
+                            AttachPreviewToggle(grid, playBtn, playUrl);
                             // No row is set, so the button sits in row 0 at the bottom-left
                             // corner, drawn over the cover because it is added after the image.
                             grid.Children.Add(playBtn);
@@ -307,7 +255,7 @@ namespace _4KWallpaper.Views
                                 Padding = new Thickness(12, 2, 12, 2),
                                 FontSize = 11,
                             };
-                            joinCarBtn.Click += (_, _) => JoinCarouselWithPath(wpId, capturedUrl, isVideo ? "dyn" : "static");
+                            joinCarBtn.Click += async (_, _) => await AddToCarouselAsync(wpId, capturedUrl, isVideo);
                             btnPanel.Children.Add(setWpBtn);
                             btnPanel.Children.Add(joinCarBtn);
                             info.Children.Add(btnPanel);
@@ -331,6 +279,16 @@ namespace _4KWallpaper.Views
                 App.Log($"LoadMyUploads error: {ex}");
                 panel.Children.Add(new TextBlock { Text = "加载失败: " + ex.Message, Foreground = Brushes.Red });
             }
+        }
+
+        /// <summary>
+        /// 兑换页：先显示奖励记录，再显示已购买的壁纸
+        /// </summary>
+        private async Task LoadPayments()
+        {
+            // LoadRewards clears ContentPanel first, and LoadExchanges then appends below it.
+            await LoadRewards();
+            await LoadExchanges();
         }
 
         /// <summary>

@@ -103,7 +103,7 @@ namespace _4KWallpaper.Views
                                     // URL, wallpaper id, and "dyn" or "static" from the video
                                     // test.
                                     var card = CreateCarouselCard(name, coverUrl, fileUrl,
-                                        onSetWallpaper: async () => { if (await ConfirmSpendCoin("设为壁纸", isOwnCarousel, 0, "", fileUrl, capturedWpId, isVideo ? "dyn" : "static")) await SetWallpaper(fileUrl, ext, true); },
+                                        onSet: async () => { if (await ConfirmSpendCoin("设为壁纸", isOwnCarousel, 0, "", fileUrl, capturedWpId, isVideo ? "dyn" : "static")) await SetWallpaper(fileUrl, ext, true); },
                                         onRemove: async () =>
                                         {
                                             // Removal sends the carousel entry id (cid), not
@@ -115,8 +115,8 @@ namespace _4KWallpaper.Views
                                             SelectTab(4);
                                         },
                                         isVideo: isVideo,
-                                        carouselAction: null,
-                                        previewUrl: string.IsNullOrEmpty(previewUrl) ? null : previewUrl);
+                                        onJoinCarousel: null,
+                                        playUrl: string.IsNullOrEmpty(previewUrl) ? null : previewUrl);
                                     wrap.Children.Add(card);
                                 }
                             }
@@ -194,6 +194,16 @@ namespace _4KWallpaper.Views
             // The control row is added before the lists, so it appears above them.
             ContentPanel.Children.Add(ctrlPanel);
             ContentPanel.Children.Add(outerPanel);
+        }
+
+        /// <summary>
+        /// 单张壁纸页：面板先放入 ContentPanel，再由 BuildSingleWallpaperHistoryAsync 填充。
+        /// </summary>
+        async Task LoadSingleWallpaperAsync()
+        {
+            var outerPanel = new StackPanel();
+            ContentPanel.Children.Add(outerPanel);
+            await BuildSingleWallpaperHistoryAsync(outerPanel);
         }
 
         /// <summary>
@@ -285,7 +295,7 @@ namespace _4KWallpaper.Views
                     // URL when the file is gone.
                     string fileUrlforCard = isVideo ? (File.Exists(localPath) ? localPath : fileUrl) : fileUrl;
                     var card = CreateCarouselCard(name, coverUrl, fileUrlforCard,
-                        onSetWallpaper: async () =>
+                        onSet: async () =>
                         {
                             try
                             {
@@ -340,7 +350,7 @@ namespace _4KWallpaper.Views
                             SelectTab(3);
                         },
                         isVideo: isVideo,
-                        carouselAction: carouselAction);
+                        onJoinCarousel: carouselAction);
                     itemPanel.Children.Add(card);
                 }
             }

@@ -31,7 +31,7 @@ namespace _4KWallpaper.Views
         /// for purchase tracking, so an empty fileUrl is always charged and is never marked
         /// afterwards.
         /// </summary>
-        private async Task<bool> ConfirmSpendCoin(string actionName, bool isOwnWallpaper = false, int amount = 0, string author = "", string fileUrl = "", int wallpaperId = 0, string type = "static")
+        internal static async Task<bool> ConfirmSpendCoin(string actionName, bool isOwnWallpaper = false, int amount = 0, string author = "", string fileUrl = "", int wallpaperId = 0, string type = "static")
         {
             // 自己上传的壁纸免费
             if (isOwnWallpaper)
@@ -113,7 +113,7 @@ namespace _4KWallpaper.Views
             var confirmBtn = new Button
             {
                 Content = "确认",
-                Style = (Style)FindResource("CyanBtn"),
+                Style = (Style)Application.Current.FindResource("CyanBtn"),
                 Width = 100, Height = 36,
                 Margin = new Thickness(0,0,12,0)
             };
@@ -179,7 +179,7 @@ namespace _4KWallpaper.Views
         /// 带K币确认和查重的轮播选择对话框
         /// amount=0时按case_type动态计算，自己壁纸免费
         /// </summary>
-        private async Task ShowCarouselSelectDialogWithCoin(int wallpaperId, bool isOwn = false, string fileUrl = "", string type = "static")
+        internal static async Task ShowCarouselSelectDialogWithCoin(int wallpaperId, bool isOwn = false, string fileUrl = "", string type = "static")
         {
             // K币确认
             if (!await ConfirmSpendCoin("加入轮播", isOwn, 0, "", fileUrl, 0, type)) return;
@@ -190,7 +190,7 @@ namespace _4KWallpaper.Views
         /// <summary>
         /// 显示轮播列表选择弹窗
         /// </summary>
-        private async Task ShowCarouselSelectDialog(int wallpaperId)
+        internal static async Task ShowCarouselSelectDialog(int wallpaperId)
         {
             // AllowsTransparency lets the rounded corners of the border show without a square
             // window frame behind them.
@@ -240,7 +240,7 @@ namespace _4KWallpaper.Views
 
             var newTb = new TextBox
             {
-                Style = (Style)FindResource("CyanTextBox"),
+                Style = (Style)Application.Current.FindResource("CyanTextBox"),
                 FontSize = 13,
                 Height = 34,
                 Margin = new Thickness(0, 0, 0, 8)
@@ -266,14 +266,14 @@ namespace _4KWallpaper.Views
             var cancelBtn = new Button
             {
                 Content = "取消",
-                Style = (Style)FindResource("CyanBtn"),
+                Style = (Style)Application.Current.FindResource("CyanBtn"),
                 Padding = new Thickness(16, 4, 16, 4),
                 Margin = new Thickness(0, 0, 8, 0)
             };
             var confirmBtn = new Button
             {
                 Content = "确认加入",
-                Style = (Style)FindResource("CyanBtn"),
+                Style = (Style)Application.Current.FindResource("CyanBtn"),
                 Padding = new Thickness(16, 4, 16, 4)
             };
             btnSp.Children.Add(cancelBtn);

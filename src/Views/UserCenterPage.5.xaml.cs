@@ -35,7 +35,7 @@ namespace _4KWallpaper.Views
         /// Seconds between carousel switches, multiplied by 1000 for Task.Delay in both slideshow
         /// loops and passed as-is to StartPlaylist.
         /// </summary>
-        private int _slideshowInterval;
+        private int _slideshowInterval = 30;
 
         /// <summary>
         /// Builds one fixed 260×150 card as a Grid whose children are added in draw order, so each
@@ -203,7 +203,7 @@ namespace _4KWallpaper.Views
             return false;
         }
 
-        private async Task<bool> DownloadWithProgressAsync(string fileUrl, string localPath, string title = "正在下载壁纸...", string status = "下载中...")
+        internal static async Task<bool> DownloadWithProgressAsync(string fileUrl, string localPath, string title = "正在下载壁纸...", string status = "下载中...")
         {
             // An existing file at localPath counts as downloaded, and no progress window is shown.
             if (File.Exists(localPath)) return true;
@@ -234,7 +234,7 @@ namespace _4KWallpaper.Views
         /// switches neither toast nor enter the history. ext is compared case-sensitively, so
         /// callers pass it lowercased, as StartSlideshow does.
         /// </summary>
-        private async Task SetWallpaper(string fileUrl, string ext, bool showToast = true)
+        internal static async Task SetWallpaper(string fileUrl, string ext, bool showToast = true)
         {
             var saveDir = GetSaveDir();
             // Two URLs with the same file name map to the same local path, and the exists check in

@@ -160,7 +160,7 @@ public partial class UserCenterPage : Page
     /// <summary>
     /// 读取 settings.txt 中的下载路径，不存在则返回 Wallpapers 目录
     /// </summary>
-    private string GetSaveDir()
+    internal static string GetSaveDir()
     {
         var settingsFile = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.txt");
         if (System.IO.File.Exists(settingsFile))
@@ -204,9 +204,8 @@ public partial class UserCenterPage : Page
         if (string.IsNullOrWhiteSpace(path)) return "";
         if (path.StartsWith("../"))
         {
-            const string baseUrl = "https://www.wallpaper-site.example";
-            return $"{baseUrl}{path[2..]}"; // 去掉 ..
+            return $"{ApiService.SiteUrl}{path[2..]}"; // 去掉 ..
         }
-        return $"https://www.wallpaper-site.example/uploads/{path}";
+        return $"{ApiService.SiteUrl}/uploads/{path}";
     }
 }

@@ -26,7 +26,7 @@ namespace _4KWallpaper.Views
         /// The badge refresh in Load runs only when both badgeGrid and badgeText are non-null; if
         /// either is omitted, the window still works but no badge is updated.
         /// </summary>
-        public void OpenReviewPopup(System.Windows.Controls.Grid? badgeGrid = null, System.Windows.Controls.Button? badgeText = null)
+        public void OpenReviewPopup(System.Windows.Controls.Grid? badgeGrid = null, System.Windows.Controls.TextBlock? badgeText = null)
         {
             // WPF allows AllowsTransparency only together with WindowStyle None, so the window has
             // no system title bar. Dragging and closing are provided by headerText and closeBtn

@@ -2,23 +2,39 @@
  * Builds the upload tab in code and appends it to ContentPanel. The tab has a coin-balance row, a
  * two-column grid with the form on the left and a click-or-drop file area on the right, two
  * full-width progress bars, and an upload-history section with refresh and review-notice buttons.
- * Most controls are locals, wired through lambdas that capture them. The fields _profile, _kcText
- * and _uploadType are shared with the page's other members. Every panel is built and attached
+ * The controls that Publish_Click and the drop-zone members reach are fields; the rest are locals,
+ * wired through lambdas that capture them. The fields _profile, _kcText and _uploadType are shared
+ * with the page's other members. Every panel is built and attached
  * before the final calls to RebuildCategoryTags, LoadMyUploads and LoadNotifyBadge, so those calls
  * find their target panels already in the tree.
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using _4KWallpaper.Services;
+using _4KWallpaper.Helpers;
 
 namespace _4KWallpaper.Views;
 
 public partial class UserCenterPage : Page
 {
+    // 上传页控件（RenderUpload 赋值，Publish_Click 与拖拽区成员使用）
+    private TextBox titleTb = null!;
+    private List<TextBox> keywordTbs = new();
+    private TextBlock statusTb = null!, processProgressTb = null!, uploadProgressTb = null!;
+    private ProgressBar processProgressBar = null!, uploadProgressBar = null!;
+    private WrapPanel uploadHistoryPanel = null!, catTagPanel = null!;
+    private Grid badgeGrid = null!;
+    private TextBlock badgeText = null!, dropTitle = null!, dropHint = null!;
+
+    // 动态：FFmpegHelper 识别的视频格式；静态：JPG / PNG / BMP
+    private static readonly string[] DynamicExts = { ".mp4", ".mov", ".avi", ".mkv", ".webm" };
+    private static readonly string[] StaticExts = { ".jpg", ".jpeg", ".png", ".bmp" };
+
     /// <summary>
     /// Each call creates new controls and appends them to ContentPanel; nothing here removes
     /// children that are already there.
@@ -71,7 +87,7 @@ public partial class UserCenterPage : Page
         leftPanel.Children.Add(typePanel);
 
         // 标题输入（6字以内）
-        var titleTb = new TextBox { Style = (Style)FindResource("CyanTextBox"), Text = "壁纸标题", Margin = new Thickness(0, 0, 0, 6), Height = 32, MaxLength = 6 };
+        titleTb = new TextBox { Style = (Style)FindResource("CyanTextBox"), Text = "壁纸标题", Margin = new Thickness(0, 0, 0, 6), Height = 32, MaxLength = 6 };
         // MaxLength limits only what the user enters, while this handler also cuts text that code
         // assigns. For example, "ABCDEFGH" becomes "ABCDEF". Assigning Text raises TextChanged
         // again, but that second pass sees length 6 and stops.
@@ -92,7 +108,7 @@ public partial class UserCenterPage : Page
         leftPanel.Children.Add(kwLabel);
         // keywordTbs keeps the six boxes in display order, and each box's Tag carries a 1-based
         // label.
-        var keywordTbs = new List<TextBox>();
+        keywordTbs = new List<TextBox>();
         var kwWrapPanel = new WrapPanel { Orientation = Orientation.Horizontal };
         for (int i = 0; i < 6; i++)
         {
@@ -111,8 +127,8 @@ public partial class UserCenterPage : Page
         var catLabel = new TextBlock { Text = "分类:", Foreground = Brushes.White, FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) };
         Grid.SetColumn(catLabel, 0);
         // The tag buttons placed in this WrapPanel are added by RebuildCategoryTags, which runs
-        // once at the end of this method.
-        var catTagPanel = new WrapPanel { Orientation = Orientation.Horizontal };
+        // at the end of this method and again on each type switch or tag click.
+        catTagPanel = new WrapPanel { Orientation = Orientation.Horizontal };
         Grid.SetColumn(catTagPanel, 1);
         catLabelPanel.Children.Add(catLabel);
         catLabelPanel.Children.Add(catTagPanel);
@@ -120,22 +136,13 @@ public partial class UserCenterPage : Page
         var tagButtons = new List<Button>();
 
         // 上传历史记录（加载前即存在，避免 NRE）
-        var uploadHistoryPanel = new WrapPanel();
+        uploadHistoryPanel = new WrapPanel();
 
         // 开始上传按钮
         var btnUpload = new Button { Content = "开始上传", Style = (Style)FindResource("CyanBtn"), Margin = new Thickness(0, 8, 0, 0), Height = 36 };
 
         // 状态提示
-        var statusTb = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) };
-
-        // 进度条
-        ProgressBar? uploadProgressBar = null; TextBlock? uploadProgressTb = null;
-
-        // 处理进度条
-        ProgressBar? processProgressBar = null; TextBlock? processProgressTb = null;
-
-        // 选中的文件
-        string selectedFilePath = "";
+        statusTb = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) };
 
         // The delegate starts by forwarding the path to SetSelectedFile, and it is wrapped further
         // down.
@@ -179,7 +186,7 @@ public partial class UserCenterPage : Page
 
         var dropCenter = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         var dropIcon = new TextBlock { Text = "📁", FontSize = 48, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 10) };
-        var dropTitle = new TextBlock
+        dropTitle = new TextBlock
         {
             Text = "点击选择文件 或 拖拽文件到此处",
             Foreground = BrushExt.ToBrush("#00E5FF"),
@@ -187,9 +194,9 @@ public partial class UserCenterPage : Page
             HorizontalAlignment = HorizontalAlignment.Center,
             FontWeight = FontWeights.Bold
         };
-        // The hint is chosen once, at build time, from _uploadType. "dynamic" gets the video
-        // formats, and any other value gets the image formats.
-        var dropHint = new TextBlock
+        // The hint starts from _uploadType, and UpdateDropZoneUIInstance rewrites it on each type
+        // switch. "dynamic" gets the video formats, and any other value gets the image formats.
+        dropHint = new TextBlock
         {
             Text = _uploadType == "dynamic" ? "支持: MP4 / MOV / AVI / WebM" : "支持: JPG / PNG / BMP",
             Foreground = Brushes.Gray,
@@ -255,8 +262,8 @@ public partial class UserCenterPage : Page
             originalHandler?.Invoke(p);
             RebuildCategoryTags();
         };
-        // All upload logic runs in doUpload, which gets the page instance.
-        btnUpload.Click += async (_, _) => await doUpload(this);
+        // All upload logic runs in Publish_Click.
+        btnUpload.Click += Publish_Click;
 
         outer.Children.Add(twoCol);
 
@@ -338,7 +345,7 @@ public partial class UserCenterPage : Page
             Cursor = Cursors.Hand
         };
         // 红点徽章（Grid overlay）
-        var badgeGrid = new Grid
+        badgeGrid = new Grid
         {
             Margin = new Thickness(-8, -6, 0, 0),
             Width = 20,
@@ -350,7 +357,7 @@ public partial class UserCenterPage : Page
         // The badge is a red circle with centred text. It starts collapsed, and LoadNotifyBadge
         // receives both the grid and the text to set them.
         var badgeCircle = new System.Windows.Shapes.Ellipse { Fill = Brushes.Red, Width = 20, Height = 20 };
-        var badgeText = new TextBlock
+        badgeText = new TextBlock
         {
             Name = "NotifyBadge",
             Text = "",
@@ -367,14 +374,8 @@ public partial class UserCenterPage : Page
         var notifyOverlay = new Grid();
         notifyOverlay.Children.Add(btnNotify);
         notifyOverlay.Children.Add(badgeGrid);
-        btnNotify.Click += (_, _) =>
-        {
-            // The notice window opens without blocking, so UpdateBadge runs as soon as Show
-            // returns, not when the window closes.
-            var nw = new NotifyWindow(this);
-            nw.Show();
-            UpdateBadge();
-        };
+        // The popup is modal and refreshes the badge after each load of its list.
+        btnNotify.Click += (_, _) => OpenReviewPopup(badgeGrid, badgeText);
         historyTitleBar.Children.Add(notifyOverlay);
 
         outer.Children.Add(historyTitleBar);
@@ -388,5 +389,97 @@ public partial class UserCenterPage : Page
         RebuildCategoryTags();
         LoadMyUploads(uploadHistoryPanel);
         LoadNotifyBadge(badgeGrid, badgeText);
+    }
+
+    /// <summary>
+    /// Takes the file only when its extension fits _uploadType and its size is within the limit for
+    /// that type; otherwise a red toast is shown and the previous choice stays.
+    /// </summary>
+    void SetSelectedFile(string path)
+    {
+        var isDynamic = _uploadType == "dynamic";
+        if (!(isDynamic ? DynamicExts : StaticExts).Contains(Path.GetExtension(path).ToLower()))
+        {
+            ToastHelper.Show(isDynamic ? "请选择视频文件: MP4 / MOV / AVI / MKV / WebM" : "请选择图片文件: JPG / PNG / BMP", false);
+            return;
+        }
+        // 大小上限（MB）
+        var maxMb = isDynamic ? App.WpDynMaxSize : App.WpStaticMaxSize;
+        if (new FileInfo(path).Length > maxMb * 1024 * 1024)
+        {
+            ToastHelper.Show($"文件不能超过 {maxMb} MB", false);
+            return;
+        }
+        selectedFilePath = path;
+        updateContentVisibility();
+    }
+
+    /// <summary>
+    /// The drop zone's title shows the chosen file's name, or the prompt when nothing is chosen.
+    /// </summary>
+    void updateContentVisibility()
+    {
+        dropTitle.Text = string.IsNullOrEmpty(selectedFilePath) ? "点击选择文件 或 拖拽文件到此处" : Path.GetFileName(selectedFilePath);
+    }
+
+    /// <summary>
+    /// Sets the drop hint for the type and rebuilds the category tags from that type's list.
+    /// </summary>
+    void UpdateDropZoneUIInstance(string type)
+    {
+        dropHint.Text = type == "dynamic" ? "支持: MP4 / MOV / AVI / WebM" : "支持: JPG / PNG / BMP";
+        RebuildCategoryTags();
+    }
+
+    /// <summary>
+    /// ShowDialog blocks until the dialog closes; a chosen file still has to pass SetSelectedFile.
+    /// </summary>
+    void OpenFileByClick()
+    {
+        var exts = _uploadType == "dynamic" ? DynamicExts : StaticExts;
+        var dlg = new Microsoft.Win32.OpenFileDialog
+        {
+            Filter = (_uploadType == "dynamic" ? "视频文件" : "图片文件") + "|" + string.Join(";", exts.Select(x => "*" + x))
+        };
+        if (dlg.ShowDialog() == true)
+            SetSelectedFile(dlg.FileName);
+    }
+
+    // 拖拽：文件悬停时加亮拖拽区，离开或放下后恢复
+    void OnDragEnter(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            ((Border)sender).Background = new SolidColorBrush(Color.FromArgb((byte)0x50, (byte)0x00, (byte)0xE5, (byte)0xFF));
+    }
+
+    void OnDragLeave(object sender, DragEventArgs e)
+    {
+        ((Border)sender).Background = new SolidColorBrush(Color.FromArgb((byte)0x1E, (byte)0x00, (byte)0xE5, (byte)0xFF));
+    }
+
+    /// <summary>
+    /// Only the first of several dropped files is taken.
+    /// </summary>
+    void OnDrop(object sender, DragEventArgs e)
+    {
+        OnDragLeave(sender, e);
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] files && files.Length > 0)
+            SetSelectedFile(files[0]);
+    }
+
+    /// <summary>
+    /// One tag per category of the current type; the chosen one is drawn cyan with black text, as
+    /// the active tab is, and a click chooses a tag and redraws them all.
+    /// </summary>
+    void RebuildCategoryTags()
+    {
+        catTagPanel.Children.Clear();
+        foreach (var cat in _uploadType == "dynamic" ? _dynamicCategories : _staticCategories)
+        {
+            var tag = new Button { Content = cat, Style = (Style)FindResource("CyanBtn"), FontSize = 11, Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 0, 4, 4) };
+            if (cat == _selectedCategory) { tag.Background = BrushExt.ToBrush("#00E5FF"); tag.Foreground = Brushes.Black; }
+            tag.Click += (_, _) => { _selectedCategory = cat; RebuildCategoryTags(); };
+            catTagPanel.Children.Add(tag);
+        }
     }
 }

@@ -27,8 +27,6 @@ public partial class UserCenterPage : Page
     private string _username = "";
     private UserProfile? _profile;
     private TextBlock? _kcText;
-    private CancellationTokenSource? _slideshowCts;
-    private int _slideshowInterval = 30;
     private string _uploadType = "dynamic";
     private string _selectedCategory = "风景";
     private List<string> _dynamicCategories = new List<string> { "风景", "动漫", "汽车", "AI" };
