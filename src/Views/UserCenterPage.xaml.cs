@@ -51,18 +51,12 @@ public partial class UserCenterPage : Page
     /// </summary>
     private async Task LoadProfile()
     {
-        var data = await ApiService.GetAsync("profile");
+        var profile = await UserService.RefreshProfile();
         // Only code 0 replaces _profile, so any other response keeps the previous profile, or null
         // on first load. Missing fields fall back to 0 or an empty string.
-        if (data["code"]?.Value<int>() == 0)
+        if (profile != null)
         {
-            _profile = new UserProfile
-            {
-                Id = data["data"]?["id"]?.Value<int>() ?? 0,
-                Username = data["data"]?["username"]?.ToString() ?? "",
-                Email = data["data"]?["email"]?.ToString() ?? "",
-                Kc = data["data"]?["kc"]?.Value<double>() ?? 0
-            };
+            _profile = profile;
             _username = _profile.Username;
         }
     }
