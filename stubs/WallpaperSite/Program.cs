@@ -44,8 +44,9 @@ IResult Handle(HttpContext ctx, IFormCollection? form)
     bool TakeCode(string type, string email, string code) =>
         code != "" && codes.TryGetValue(type + ":" + email, out var sent) && sent == code && codes.Remove(type + ":" + email);
     long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    var action = ctx.Request.Query["action"].ToString();
 
-    switch (ctx.Request.Query["action"].ToString())
+    switch (action)
     {
         case "announcement":
             return Ok(new { list = site.Announcements.Where(a => a.Type == P("type")).Select(a => new { a.Content }) });
@@ -106,7 +107,7 @@ IResult Handle(HttpContext ctx, IFormCollection? form)
 
     var auth = ctx.Request.Headers.Authorization.ToString();
     if (!auth.StartsWith("Bearer ") || !tokens.TryGetValue(auth[7..], out var me)) return Fail("请先登录");
-    switch (ctx.Request.Query["action"].ToString())
+    switch (action)
     {
         case "profile":
             return Ok(new { me.Id, me.Username, me.Email, me.Kc });
