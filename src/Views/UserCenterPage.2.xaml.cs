@@ -433,9 +433,9 @@ namespace _4KWallpaper.Views
                     Cursor = System.Windows.Input.Cursors.Hand,
                     ToolTip = "刷新奖励记录",
                 };
-                // Refresh re-runs the whole load, which starts by clearing ContentPanel, so the
-                // old header and table are replaced rather than duplicated.
-                refreshBtn.Click += async (_, __) => await LoadRewards();
+                // Refresh re-runs the whole tab (rewards, then purchases); LoadRewards clears
+                // ContentPanel first, so the old content is replaced rather than duplicated.
+                refreshBtn.Click += async (_, __) => await LoadPayments();
                 header.Children.Add(refreshBtn);
 
                 ContentPanel.Children.Add(header);

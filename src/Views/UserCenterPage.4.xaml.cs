@@ -297,8 +297,13 @@ namespace _4KWallpaper.Views
             {
                 try
                 {
+                    // A real typed name (neither blank nor the hint) creates that list even when
+                    // a list is checked; otherwise the checked list is used.
+                    var newName = newTb.Text.Trim();
+                    var hasNewName = !string.IsNullOrEmpty(newName) && newName != "输入轮播列表名称";
+                    var useChecked = selectedListId > 0 && !hasNewName;
                     // 已选择列表时：前端查重，命中直接提示
-                    if (selectedListId > 0)
+                    if (useChecked)
                     {
                         // The duplicate check runs only for an existing list, because a newly
                         // created list cannot already hold the wallpaper.
@@ -310,7 +315,7 @@ namespace _4KWallpaper.Views
                     }
 
                     JObject resp;
-                    if (selectedListId > 0)
+                    if (useChecked)
                     {
                         resp = await ApiService.PostAsync("add_carousel", new Dictionary<string, string>
                         {
@@ -322,8 +327,7 @@ namespace _4KWallpaper.Views
                     {
                         // With no list selected, the typed name must be real text, neither blank
                         // nor the hint, before anything is created.
-                        var newName = newTb.Text.Trim();
-                        if (string.IsNullOrEmpty(newName) || newName == "输入轮播列表名称")
+                        if (!hasNewName)
                         {
                             ToastHelper.Show("请选择或创建一个轮播列表", false);
                             return;

@@ -30,7 +30,7 @@ namespace _4KWallpaper.Views
     public partial class UserCenterPage : Page
     {
         // ===== 轮播 =====
-        private CancellationTokenSource? _slideshowCts;
+        private static CancellationTokenSource? _slideshowCts;
         /// <summary>
         /// Seconds between carousel switches, multiplied by 1000 for Task.Delay in both slideshow
         /// loops and passed as-is to StartPlaylist.

@@ -40,7 +40,7 @@ namespace _4KWallpaper.Views
                 WindowStyle = System.Windows.WindowStyle.None,
                 AllowsTransparency = true, Background = System.Windows.Media.Brushes.Transparent,
                 Owner = System.Windows.Window.GetWindow(Application.Current.MainWindow),
-                Template = null, BorderThickness = new System.Windows.Thickness(1),
+                BorderThickness = new System.Windows.Thickness(1),
                 BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0x99, 0, 0xE5, 0xFF)),
                 Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 20, Opacity = 0.5, Color = System.Windows.Media.Colors.Black }
             };

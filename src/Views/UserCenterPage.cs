@@ -423,11 +423,14 @@ public partial class UserCenterPage : Page
     }
 
     /// <summary>
-    /// Sets the drop hint for the type and rebuilds the category tags from that type's list.
+    /// Sets the drop hint for the type, drops the chosen file and rebuilds the category tags from
+    /// that type's list.
     /// </summary>
     void UpdateDropZoneUIInstance(string type)
     {
         dropHint.Text = type == "dynamic" ? "支持: MP4 / MOV / AVI / WebM" : "支持: JPG / PNG / BMP";
+        selectedFilePath = "";
+        updateContentVisibility();
         RebuildCategoryTags();
     }
 
