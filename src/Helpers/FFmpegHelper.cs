@@ -168,19 +168,21 @@ namespace _4KWallpaper.Helpers
                 RedirectStandardOutput = true,
             };
 
-            var process = Process.Start(psi);
+            using var process = Process.Start(psi);
             if (process == null) throw new Exception("无法启动 ffmpeg");
 
             App.Log($"FFmpeg started: {FfmpegPath} {args}");
 
             // 实时读取 stderr 以获取进度
             var errReader = process.StandardError;
+            var errText = new System.Text.StringBuilder(); // 后台读取已读完 stderr，失败时用它作错误信息
             var readTask = Task.Run(async () =>
             {
                 TimeSpan? duration = null;
                 string? line;
                 while ((line = await errReader.ReadLineAsync()) != null)
                 {
+                    errText.AppendLine(line);
                     if (duration == null)
                     {
                         var dm = Regex.Match(line, @"Duration:\s+(\d{2}):(\d{2}):(\d{2}\.\d+)");
@@ -203,7 +205,7 @@ namespace _4KWallpaper.Helpers
 
             if (process.ExitCode != 0)
             {
-                string? err = await process.StandardError.ReadToEndAsync();
+                string? err = errText.ToString();
                 throw new Exception($"ffmpeg 处理失败: {err}");
             }
         }
@@ -221,7 +223,7 @@ namespace _4KWallpaper.Helpers
             string? res = null;
             try
             {
-                var process = Process.Start(psi);
+                using var process = Process.Start(psi);
                 if (process != null)
                 {
                     string err = await process.StandardError.ReadToEndAsync();

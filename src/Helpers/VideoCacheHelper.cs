@@ -42,7 +42,10 @@ namespace _4KWallpaper.Helpers
             if (string.IsNullOrWhiteSpace(url)) return Task.FromResult<string?>(null);
             
             // 如果这个 URL 已经有正在进行的任务，直接返回同一个任务（实现并发阻塞等待）
-            return _inflight.GetOrAdd(url, _ => DownloadAsync(url));
+            var task = _inflight.GetOrAdd(url, _ => DownloadAsync(url));
+            // 同步完成（如缓存文件已存在）时 finally 先于加入字典执行，这里移除，下次重新检查磁盘
+            if (task.IsCompleted) _inflight.TryRemove(new KeyValuePair<string, Task<string?>>(url, task));
+            return task;
         }
 
         private static async Task<string?> DownloadAsync(string url)

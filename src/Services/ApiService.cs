@@ -71,7 +71,7 @@ namespace _4KWallpaper.Services
         public static async Task<JObject> UploadAsync(string action, Dictionary<string, string> data,
             IProgress<double>? progress, params (string fieldName, string filePath, string mimeType)[] files)
         {
-            var content = new MultipartFormDataContent();
+            using var content = new MultipartFormDataContent();
             foreach (var kv in data)
                 content.Add(new StringContent(kv.Value), kv.Key);
 
@@ -140,6 +140,13 @@ namespace _4KWallpaper.Services
                     try { _onProgress(totalWritten); } catch { }
                 }
             }, cancellationToken);
+        }
+
+        // 释放时关闭文件流，上传后文件不再被占用
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) _content.Dispose();
+            base.Dispose(disposing);
         }
 
         protected override bool TryComputeLength(out long length)

@@ -151,7 +151,7 @@ public static class UpdateService
             string exePath  = Process.GetCurrentProcess().MainModule?.FileName
                               ?? Path.Combine(appDir, "4K壁纸.exe");
             string logPath  = Path.Combine(Path.GetTempPath(), "4KWallpaperUpdate.log");
-            string cmdPath  = Path.Combine(tmpDir, "update.cmd");
+            string cmdPath  = Path.Combine(Path.GetTempPath(), "4KWallpaperUpdate.cmd"); // 放在 tmpDir 外：脚本会删除 tmpDir
 
             var sb = new StringBuilder();
             sb.AppendLine("@echo off");

@@ -181,7 +181,7 @@ public partial class UserCenterPage : Page
             return false;
         try
         {
-            var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             return response.IsSuccessStatusCode && response.Content.Headers.ContentLength > 512;
         }
         catch

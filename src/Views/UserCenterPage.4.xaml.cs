@@ -142,6 +142,8 @@ namespace _4KWallpaper.Views
             win.Content = border;
             // ShowDialog runs a nested message loop and returns only when the window closes.
             win.ShowDialog();
+            // 用系统快捷键（如 Alt+F4）关闭时没有按钮设置结果，按取消处理
+            tcs.TrySetResult(false);
 
             // The charge is sent only after an explicit confirm. The amount shown in the prompt is
             // the same value posted in the spend request.
@@ -496,9 +498,9 @@ namespace _4KWallpaper.Views
                         grid.Children.Insert(0, mediaPlayer);
                         playBtn.Content = "⏸";
                         playing = true;
-                        // When the clip ends, the state is reset so the next click starts a fresh
-                        // player rather than trying to stop this one.
-                        mediaPlayer.MediaEnded += (_, _) => { playing = false; playBtn.Content = "▶"; };
+                        // When the clip ends, the player is removed, the cover restored and the
+                        // state reset, so the next click starts a fresh player.
+                        mediaPlayer.MediaEnded += (_, _) => { playing = false; playBtn.Content = "▶"; grid.Children.Remove(mediaPlayer); grid.Children.Insert(0, img); };
                     }
                     else
                     {

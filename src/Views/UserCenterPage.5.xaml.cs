@@ -378,11 +378,12 @@ namespace _4KWallpaper.Views
                             {
                                 while (!token.IsCancellationRequested)
                                 {
-                                    // Waits interval × image count + 5 s before each round of
-                                    // images. Example: interval 10 and 3 images give 35,000 ms.
+                                    // Waits interval × video count + 5 s, one pass of the video
+                                    // playlist, before each round of images. Example: interval 10
+                                    // and 3 videos give 35,000 ms.
                                     // Cancelling throws OperationCanceledException, which the
                                     // catch below turns into a quiet exit.
-                                    await Task.Delay((_slideshowInterval * imageItems.Count) * 1000 + 5000, token);
+                                    await Task.Delay((_slideshowInterval * videoPaths.Count) * 1000 + 5000, token);
                                     if (token.IsCancellationRequested) break;
                                     foreach (var img in imageItems)
                                     {
@@ -504,8 +505,8 @@ namespace _4KWallpaper.Views
                                     App.Log($"精确匹配(完整URL)成功: wallpaperId={foundId}");
                                     return foundId;
                                 }
-                                // 策略2: 文件名后缀匹配
-                                if (!string.IsNullOrEmpty(baseFileName) && itUrl.EndsWith(baseFileName))
+                                // 策略2: 文件名精确匹配
+                                if (!string.IsNullOrEmpty(baseFileName) && itName == baseFileName)
                                 {
                                     var foundId = it["id"]?.Value<int>() ?? 0;
                                     App.Log($"精确匹配(文件名)成功: wallpaperId={foundId}");

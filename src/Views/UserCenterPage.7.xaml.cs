@@ -78,7 +78,8 @@ namespace _4KWallpaper.Views
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                Margin = new System.Windows.Thickness(0, 0, 46, 0) // 给右上角的关闭按钮让位
             };
             // The style is looked up in application resources; a missing "CyanBtn" key would throw
             // here, before the window is shown.
@@ -101,8 +102,10 @@ namespace _4KWallpaper.Views
                 Cursor = System.Windows.Input.Cursors.Hand
             };
             // Spanning all rows with top-right alignment and a 28 px height places its area in the
-            // right end of the 36 px header row.
+            // right end of the 36 px header row; the raised ZIndex keeps the header, added later,
+            // from covering it.
             System.Windows.Controls.Grid.SetRowSpan(closeBtn, 3);
+            System.Windows.Controls.Panel.SetZIndex(closeBtn, 1);
             root.Children.Add(closeBtn);
             // Side margins of 16 px inset the cards from the window edges; the scrollbar appears
             // only when the cards overflow.

@@ -117,6 +117,9 @@ public class ApiServiceTests : IDisposable
             Assert.Equal(200_000, parts["file"].Body.Length);
             Assert.NotEmpty(progress.Values);
             Assert.Equal(100, progress.Values.Max(), 3);
+            // The files are released once the upload returns, so both open exclusively.
+            File.Open(cover, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            File.Open(video, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
         finally { dir.Delete(true); }
     }
