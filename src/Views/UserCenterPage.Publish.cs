@@ -140,7 +140,7 @@ public partial class UserCenterPage : Page
             {
                 selectedFilePath = "";
                 LoadMyUploads(uploadHistoryPanel);
-                updateContentVisibility();
+                UpdateDropTitle();
             }
         }
         catch (Exception ex)

@@ -133,7 +133,6 @@ public partial class UserCenterPage : Page
         catLabelPanel.Children.Add(catLabel);
         catLabelPanel.Children.Add(catTagPanel);
         leftPanel.Children.Add(catLabelPanel);
-        var tagButtons = new List<Button>();
 
         // 上传历史记录（加载前即存在，避免 NRE）
         uploadHistoryPanel = new WrapPanel();
@@ -144,10 +143,6 @@ public partial class UserCenterPage : Page
         // 状态提示
         statusTb = new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) };
 
-        // The delegate starts by forwarding the path to SetSelectedFile, and it is wrapped further
-        // down.
-        Action<string>? HandleFileSelected = path => SetSelectedFile(path);
-
         leftPanel.Children.Add(btnUpload);
         leftPanel.Children.Add(statusTb);
 
@@ -157,7 +152,7 @@ public partial class UserCenterPage : Page
         // --- 右栏：拖拽区 ---
         var dropBorder = new Border
         {
-            Background = new SolidColorBrush(Color.FromArgb((byte)0x1E, (byte)0x00, (byte)0xE5, (byte)0xFF)),
+            Background = new SolidColorBrush(Color.FromArgb(0x1E, 0x00, 0xE5, 0xFF)),
             BorderBrush = new SolidColorBrush(Color.FromRgb(0x00, 0xE5, 0xFF)),
             BorderThickness = new Thickness(2),
             CornerRadius = new CornerRadius(8),
@@ -194,7 +189,7 @@ public partial class UserCenterPage : Page
             HorizontalAlignment = HorizontalAlignment.Center,
             FontWeight = FontWeights.Bold
         };
-        // The hint starts from _uploadType, and UpdateDropZoneUIInstance rewrites it on each type
+        // The hint starts from _uploadType, and UpdateDropZoneUI rewrites it on each type
         // switch. "dynamic" gets the video formats, and any other value gets the image formats.
         dropHint = new TextBlock
         {
@@ -210,9 +205,6 @@ public partial class UserCenterPage : Page
         dropCenter.Children.Add(dropHint);
         Grid.SetRow(dropCenter, 0);
         dropInner.Children.Add(dropCenter);
-
-        // 上传类型切换函数
-        Action<string>? UpdateDropZoneUI = type => UpdateDropZoneUIInstance(type);
 
         // 点击整个拖拽区域选择文件
         var pickFileArea = new Border { Background = Brushes.Transparent, Cursor = Cursors.Hand };
@@ -250,18 +242,9 @@ public partial class UserCenterPage : Page
         // zone always reads the new value.
         btnStatic.Click += (_, _) => { _uploadType = "static"; UpdateDropZoneUI(_uploadType); };
         // Runs once during the build so the drop zone matches the type the page already holds.
-        UpdateDropZoneUIInstance(_uploadType);
+        UpdateDropZoneUI(_uploadType);
 
         // 上传按钮事件
-        Action<string>? originalHandler = HandleFileSelected;
-        // The previous delegate is captured in originalHandler first. Calling HandleFileSelected
-        // inside this lambda would call the lambda itself and recurse without end. Once the path
-        // is handled, the category tags are rebuilt.
-        HandleFileSelected = p =>
-        {
-            originalHandler?.Invoke(p);
-            RebuildCategoryTags();
-        };
         // All upload logic runs in Publish_Click.
         btnUpload.Click += Publish_Click;
 
@@ -306,8 +289,8 @@ public partial class UserCenterPage : Page
         uploadPanel.Children.Add(uploadProgressTb);
         outer.Children.Add(uploadPanel);
         // A cyan 2 px rule separates the form from the history section.
-        var sep2 = new Border { Height = 2, Background = new SolidColorBrush(Color.FromRgb(0x00, 0xE5, 0xFF)), Margin = new Thickness(0, 20, 0, 15) };
-        outer.Children.Add(sep2);
+        var separator = new Border { Height = 2, Background = new SolidColorBrush(Color.FromRgb(0x00, 0xE5, 0xFF)), Margin = new Thickness(0, 20, 0, 15) };
+        outer.Children.Add(separator);
 
         // 我的上传记录
         var historyTitleBar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
@@ -411,13 +394,13 @@ public partial class UserCenterPage : Page
             return;
         }
         selectedFilePath = path;
-        updateContentVisibility();
+        UpdateDropTitle();
     }
 
     /// <summary>
     /// The drop zone's title shows the chosen file's name, or the prompt when nothing is chosen.
     /// </summary>
-    void updateContentVisibility()
+    void UpdateDropTitle()
     {
         dropTitle.Text = string.IsNullOrEmpty(selectedFilePath) ? "点击选择文件 或 拖拽文件到此处" : Path.GetFileName(selectedFilePath);
     }
@@ -426,11 +409,11 @@ public partial class UserCenterPage : Page
     /// Sets the drop hint for the type, drops the chosen file and rebuilds the category tags from
     /// that type's list.
     /// </summary>
-    void UpdateDropZoneUIInstance(string type)
+    void UpdateDropZoneUI(string type)
     {
         dropHint.Text = type == "dynamic" ? "支持: MP4 / MOV / AVI / WebM" : "支持: JPG / PNG / BMP";
         selectedFilePath = "";
-        updateContentVisibility();
+        UpdateDropTitle();
         RebuildCategoryTags();
     }
 
@@ -452,12 +435,12 @@ public partial class UserCenterPage : Page
     void OnDragEnter(object sender, DragEventArgs e)
     {
         if (e.Data.GetDataPresent(DataFormats.FileDrop))
-            ((Border)sender).Background = new SolidColorBrush(Color.FromArgb((byte)0x50, (byte)0x00, (byte)0xE5, (byte)0xFF));
+            ((Border)sender).Background = new SolidColorBrush(Color.FromArgb(0x50, 0x00, 0xE5, 0xFF));
     }
 
     void OnDragLeave(object sender, DragEventArgs e)
     {
-        ((Border)sender).Background = new SolidColorBrush(Color.FromArgb((byte)0x1E, (byte)0x00, (byte)0xE5, (byte)0xFF));
+        ((Border)sender).Background = new SolidColorBrush(Color.FromArgb(0x1E, 0x00, 0xE5, 0xFF));
     }
 
     /// <summary>
