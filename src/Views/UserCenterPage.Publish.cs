@@ -251,18 +251,18 @@ public partial class UserCenterPage : Page
         };
     }
 
-    private async Task SetAsDesktopWallpaperAsync(string capturedUrl, string ext)
+    private async Task SetAsDesktopWallpaperAsync(string fileUrl, string ext)
     {
         // Returns without changing the wallpaper when the confirmation yields false.
-        if (!await ConfirmSpendCoin("设为桌面背景", true, 0, "", capturedUrl, 0, "static"))
+        if (!await ConfirmSpendCoin("设为桌面背景", true, 0, "", fileUrl, 0, "static"))
             return;
-        await SetWallpaper(capturedUrl, ext, true);
+        await SetWallpaper(fileUrl, ext, true);
     }
 
-    private async Task AddToCarouselAsync(int id, string capturedUrl, bool isVideo)
+    private async Task AddToCarouselAsync(int id, string fileUrl, bool isVideo)
     {
         // Videos go to the rotation as "dyn", everything else as "static".
-        await ShowCarouselSelectDialogWithCoin(id, true, capturedUrl, isVideo ? "dyn" : "static");
+        await ShowCarouselSelectDialogWithCoin(id, true, fileUrl, isVideo ? "dyn" : "static");
     }
 
     #endregion

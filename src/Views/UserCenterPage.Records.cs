@@ -82,8 +82,6 @@ namespace _4KWallpaper.Views
                     // the file URL decides whether an entry is kept.
                     var exists = await Task.WhenAll(showList.Select(async item =>
                     {
-                        var file = item["file_path"]?.ToString() ?? "";
-                        var cover = item["cover_path"]?.ToString() ?? "";
                         return await RemoteFileExistsAsync(http, item);
                     }));
 
@@ -237,7 +235,6 @@ namespace _4KWallpaper.Views
                         // otherwise.
                         if (!string.IsNullOrEmpty(fileUrl) && !isPending)
                         {
-                            var capturedUrl = fileUrl;
                             var btnPanel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
                             var setWpBtn = new System.Windows.Controls.Button
                             {
@@ -247,7 +244,7 @@ namespace _4KWallpaper.Views
                                 FontSize = 11,
                                 Margin = new Thickness(0, 0, 6, 0),
                             };
-                            setWpBtn.Click += async (_, _) => await SetWallpaper(capturedUrl, ext);
+                            setWpBtn.Click += async (_, _) => await SetWallpaper(fileUrl, ext);
                             var joinCarBtn = new System.Windows.Controls.Button
                             {
                                 Content = "加入轮播",
@@ -255,7 +252,7 @@ namespace _4KWallpaper.Views
                                 Padding = new Thickness(12, 2, 12, 2),
                                 FontSize = 11,
                             };
-                            joinCarBtn.Click += async (_, _) => await AddToCarouselAsync(wpId, capturedUrl, isVideo);
+                            joinCarBtn.Click += async (_, _) => await AddToCarouselAsync(wpId, fileUrl, isVideo);
                             btnPanel.Children.Add(setWpBtn);
                             btnPanel.Children.Add(joinCarBtn);
                             info.Children.Add(btnPanel);

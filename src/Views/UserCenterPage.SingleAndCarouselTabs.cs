@@ -65,12 +65,12 @@ namespace _4KWallpaper.Views
                         outerPanel.Children.Add(listHeader);
 
                         // 列表下的壁纸
-                        var listResp2 = await ApiService.GetAsync("my_carousel", new Dictionary<string, string> { ["list_id"] = listId.ToString() });
-                        App.Log($"my_carousel listId={listId} response: {listResp2}");
+                        var itemsResp = await ApiService.GetAsync("my_carousel", new Dictionary<string, string> { ["list_id"] = listId.ToString() });
+                        App.Log($"my_carousel listId={listId} response: {itemsResp}");
                         var wrap = new WrapPanel();
-                        if (listResp2["code"]?.Value<int>() == 0)
+                        if (itemsResp["code"]?.Value<int>() == 0)
                         {
-                            var carousel = listResp2["data"]?["list"] as JArray;
+                            var carousel = itemsResp["data"]?["list"] as JArray;
                             if (carousel != null && carousel.Count > 0)
                             {
                                 foreach (var item in carousel)
@@ -97,13 +97,12 @@ namespace _4KWallpaper.Views
                                     // case-sensitive.
                                     bool isOwnCarousel = !string.IsNullOrEmpty(_username) && author == _username;
                                     App.Log($"carousel card: id={cid} wpId={id} cover=[{coverPath}]=>{coverUrl} path=[{filePath}]=>{fileUrl} author={author} isOwn={isOwnCarousel}");
-                                    int capturedWpId = id;
                                     // Applying runs SetWallpaper only if ConfirmSpendCoin returns
                                     // true. The confirm call gets this card's ownership flag, file
                                     // URL, wallpaper id, and "dyn" or "static" from the video
                                     // test.
                                     var card = CreateCarouselCard(name, coverUrl, fileUrl,
-                                        onSet: async () => { if (await ConfirmSpendCoin("设为壁纸", isOwnCarousel, 0, "", fileUrl, capturedWpId, isVideo ? "dyn" : "static")) await SetWallpaper(fileUrl, ext, true); },
+                                        onSet: async () => { if (await ConfirmSpendCoin("设为壁纸", isOwnCarousel, 0, "", fileUrl, id, isVideo ? "dyn" : "static")) await SetWallpaper(fileUrl, ext, true); },
                                         onRemove: async () =>
                                         {
                                             // Removal sends the carousel entry id (cid), not
@@ -271,8 +270,7 @@ namespace _4KWallpaper.Views
                             {
                                 // A cover is fetched only for videos that had none. Image cards
                                 // use the file itself as the cover.
-                                var coverFromApi = await ResolveCoverUrlAsync(resolved, fileUrl);
-                                historyCoverUrl = coverFromApi;
+                                historyCoverUrl = await ResolveCoverUrlAsync(resolved, fileUrl);
                             }
                             // The resolved id and cover are passed to AddWallpaperHistory for this
                             // fileUrl.
@@ -282,9 +280,6 @@ namespace _4KWallpaper.Views
                     // A trailing underscore with five or more digits is cut from the file name.
                     // "sunset_123456.jpg" shows as "sunset", but "sunset_123" stays as it is.
                     string name = System.Text.RegularExpressions.Regex.Replace(System.IO.Path.GetFileNameWithoutExtension(fileUrl), @"_\d{5,}$", "");
-                    string capturedUrl = fileUrl;
-                    string capturedLocalPath = localPath;
-                    string capturedExt = ext;
                     Func<Task> carouselAction = null;
                     // The dialog receives the id resolved above. Without an id, the carousel
                     // button only shows a message.
@@ -293,16 +288,16 @@ namespace _4KWallpaper.Views
                     string coverUrl = isVideo ? historyCoverUrl : fileUrl;
                     // A video card prefers its downloaded local file and falls back to the remote
                     // URL when the file is gone.
-                    string fileUrlforCard = isVideo ? (File.Exists(localPath) ? localPath : fileUrl) : fileUrl;
-                    var card = CreateCarouselCard(name, coverUrl, fileUrlforCard,
+                    string fileUrlForCard = isVideo ? (File.Exists(localPath) ? localPath : fileUrl) : fileUrl;
+                    var card = CreateCarouselCard(name, coverUrl, fileUrlForCard,
                         onSet: async () =>
                         {
                             try
                             {
                                 // Applying also prefers the local file. A history entry whose
                                 // download was deleted still works from the URL.
-                                string sp = File.Exists(capturedLocalPath) ? capturedLocalPath : capturedUrl;
-                                await SetWallpaper(sp, capturedExt, true);
+                                string sp = File.Exists(localPath) ? localPath : fileUrl;
+                                await SetWallpaper(sp, ext, true);
                             }
                             catch (Exception ex)
                             {
@@ -314,28 +309,28 @@ namespace _4KWallpaper.Views
                         {
                             // The history entry is removed first. The desktop check below cannot
                             // undo that.
-                            RemoveWallpaperHistory(capturedUrl);
+                            RemoveWallpaperHistory(fileUrl);
                             try
                             {
                                 bool isCurrent = false;
                                 // With no local path, nothing can match the current wallpaper, and
                                 // the desktop is left alone.
-                                if (!string.IsNullOrEmpty(capturedLocalPath))
+                                if (!string.IsNullOrEmpty(localPath))
                                 {
-                                    if (capturedExt is ".mp4" or ".mov" or ".avi" or ".webm")
+                                    if (ext is ".mp4" or ".mov" or ".avi" or ".webm")
                                     {
                                         var currentLive = LiveWallpaperEngine.CurrentVideoPath;
                                         // Both sides are turned into full paths and compared
                                         // case-insensitively. "c:\wp\a.mp4" therefore matches
                                         // "C:\WP\A.MP4".
                                         isCurrent = !string.IsNullOrEmpty(currentLive) &&
-                                                     string.Equals(Path.GetFullPath(currentLive), Path.GetFullPath(capturedLocalPath), StringComparison.OrdinalIgnoreCase);
+                                                     string.Equals(Path.GetFullPath(currentLive), Path.GetFullPath(localPath), StringComparison.OrdinalIgnoreCase);
                                     }
                                     else
                                     {
                                         var currentStatic = WallpaperHelper.GetCurrentStatic();
                                         isCurrent = !string.IsNullOrEmpty(currentStatic) &&
-                                                     string.Equals(Path.GetFullPath(currentStatic), Path.GetFullPath(capturedLocalPath), StringComparison.OrdinalIgnoreCase);
+                                                     string.Equals(Path.GetFullPath(currentStatic), Path.GetFullPath(localPath), StringComparison.OrdinalIgnoreCase);
                                     }
                                 }
                                 // The desktop is reset only when the removed entry is the one
