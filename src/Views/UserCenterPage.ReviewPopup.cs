@@ -189,7 +189,6 @@ namespace _4KWallpaper.Views
                     // The id is kept as text because it is used both in the title ("#id") and as
                     // the form value posted to the server.
                     var idStr = item["id"]?.ToString() ?? "";
-                    int.TryParse(idStr, out int itemId);
                     var title = item["title"]?.ToString() ?? "未命名";
                     var status = item["status"]?.ToString() ?? "";
                     var reason = item["reject_reason"]?.ToString() ?? "";
@@ -228,39 +227,39 @@ namespace _4KWallpaper.Views
                     var contentStack = new System.Windows.Controls.StackPanel();
                     System.Windows.Controls.Grid.SetColumn(contentStack, 0);
                     grid.Children.Add(contentStack);
-                    var header2 = new System.Windows.Controls.StackPanel
+                    var titleRow = new System.Windows.Controls.StackPanel
                     {
                         Orientation = System.Windows.Controls.Orientation.Horizontal,
                         Margin = new System.Windows.Thickness(0, 0, 0, 4)
                     };
-                    System.Windows.Media.Brush statusFg, statusBg;
+                    System.Windows.Media.Brush statusBadgeBrush, statusTextBrush;
                     string statusText;
                     // Only the exact string "approved" gets the green badge. Every other value,
                     // including an empty or unknown status, is shown as rejected in red.
                     if (status == "approved")
                     {
-                        statusText = "已通过"; statusBg = System.Windows.Media.Brushes.White;
-                        statusFg = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xDC, 0x00, 0xB4, 0x64));
+                        statusText = "已通过"; statusTextBrush = System.Windows.Media.Brushes.White;
+                        statusBadgeBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xDC, 0x00, 0xB4, 0x64));
                     }
                     else
                     {
-                        statusText = "已驳回"; statusBg = System.Windows.Media.Brushes.White;
-                        statusFg = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xDC, 0xE6, 0x32, 0x32));
+                        statusText = "已驳回"; statusTextBrush = System.Windows.Media.Brushes.White;
+                        statusBadgeBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(0xDC, 0xE6, 0x32, 0x32));
                     }
-                    // The badge is filled with statusFg and its text is drawn with statusBg, which
-                    // is white in both branches.
+                    // The badge is filled with statusBadgeBrush and its text is drawn with
+                    // statusTextBrush, which is white in both branches.
                     var statusBadge = new System.Windows.Controls.Border
                     {
-                        Background = statusFg,
+                        Background = statusBadgeBrush,
                         CornerRadius = new System.Windows.CornerRadius(3),
                         Padding = new System.Windows.Thickness(6, 2, 6, 2)
                     };
                     statusBadge.Child = new System.Windows.Controls.TextBlock
                     {
-                        Text = statusText, Foreground = statusBg, FontSize = 11,
+                        Text = statusText, Foreground = statusTextBrush, FontSize = 11,
                         FontWeight = System.Windows.FontWeights.Bold
                     };
-                    header2.Children.Add(statusBadge);
+                    titleRow.Children.Add(statusBadge);
                     // The red dot duplicates the unread state that the dimming already shows, and
                     // carries a tooltip.
                     if (!isRead)
@@ -272,17 +271,17 @@ namespace _4KWallpaper.Views
                             VerticalAlignment = System.Windows.VerticalAlignment.Center,
                             ToolTip = "未读"
                         };
-                        header2.Children.Add(unreadDot);
+                        titleRow.Children.Add(unreadDot);
                     }
                     // With a missing id the title reads "  # title"; with a missing title it falls
                     // back to the default name set above.
-                    header2.Children.Add(new System.Windows.Controls.TextBlock
+                    titleRow.Children.Add(new System.Windows.Controls.TextBlock
                     {
                         Text = $"  #{idStr} {title}", Foreground = "#E0F7FA".ToBrush(),
                         FontSize = 13, FontWeight = System.Windows.FontWeights.Bold,
                         VerticalAlignment = System.Windows.VerticalAlignment.Center
                     });
-                    contentStack.Children.Add(header2);
+                    contentStack.Children.Add(titleRow);
                     // Missing category fields still leave the separator, so both empty yields "/ ·
                     // 上传于 …".
                     contentStack.Children.Add(new System.Windows.Controls.TextBlock
