@@ -205,8 +205,7 @@ namespace _4KWallpaper.Helpers
 
             if (process.ExitCode != 0)
             {
-                string? err = errText.ToString();
-                throw new Exception($"ffmpeg 处理失败: {err}");
+                throw new Exception($"ffmpeg 处理失败: {errText}");
             }
         }
 

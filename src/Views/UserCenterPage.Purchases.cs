@@ -27,16 +27,16 @@ public partial class UserCenterPage : Page
             {
                 foreach (var cat in new[] { "dynamic", "static" })
                 {
-                    var list = await ApiService.GetAsync("wallpapers",
+                    var resp = await ApiService.GetAsync("wallpapers",
                         new Dictionary<string, string>
                         {
                             ["category"] = cat,
                             ["size"] = "200",
                             ["subcategory"] = "所有"
                         });
-                    if (list["code"]?.Value<int>() == 0)
+                    if (resp["code"]?.Value<int>() == 0)
                     {
-                        var items = list["data"]?["list"] as JArray;
+                        var items = resp["data"]?["list"] as JArray;
                         if (items != null)
                         {
                             foreach (var item in items)
@@ -58,16 +58,16 @@ public partial class UserCenterPage : Page
             {
                 foreach (var cat in new[] { "dynamic", "static" })
                 {
-                    var list = await ApiService.GetAsync("wallpapers",
+                    var resp = await ApiService.GetAsync("wallpapers",
                         new Dictionary<string, string>
                         {
                             ["category"] = cat,
                             ["size"] = "200",
                             ["subcategory"] = "所有"
                         });
-                    if (list["code"]?.Value<int>() == 0)
+                    if (resp["code"]?.Value<int>() == 0)
                     {
-                        var items = list["data"]?["list"] as JArray;
+                        var items = resp["data"]?["list"] as JArray;
                         if (items != null)
                         {
                             foreach (var item in items)

@@ -77,8 +77,8 @@ namespace _4KWallpaper.Views
             {
                 // IsHitTestVisible false lets clicks pass through the glyph to the elements
                 // beneath it.
-                var playImg = new TextBlock { Text = "🎬", FontSize = 28, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false, Opacity = 0.6 };
-                grid.Children.Add(playImg);
+                var videoGlyph = new TextBlock { Text = "🎬", FontSize = 28, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false, Opacity = 0.6 };
+                grid.Children.Add(videoGlyph);
             }
 
             // 视频类型且有播放地址（主图或原视频）：添加播放按钮
